@@ -156,7 +156,7 @@ internal class Nunchuck : MonoBehaviour
             v.SetParent(chainRoot, false);
             if (link != null)
             {
-                Transform mesh = MeshLibrary.Attach(link, v, "Link Mesh", Template);
+                Transform mesh = MeshLibrary.Attach(link, v, "Link Mesh", Template).transform;
                 mesh.localRotation = Quaternion.Euler(0f, i % 2 == 0 ? 0f : 90f, 0f);
             }
             linkVisuals[i] = v;

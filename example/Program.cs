@@ -1,0 +1,16 @@
+// The host's part: the game with its content, and BepInEx loading the plug-in into it.
+using System;
+using System.IO;
+using BepInEx;
+using REPOLib.Modules;
+using UnityEngine;
+
+GameHost.InstallContent();
+
+// BepInEx's chain loader: the config folder, then the plug-in on a new GameObject.
+Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
+new GameObject("BepInEx_Manager").AddComponent<EltaLia.Plugin>();
+
+Console.WriteLine("Items registered with REPOLib:");
+foreach (ItemAttributes item in Items.RegisteredItems)
+    Console.WriteLine($"  {item.item.itemName} ({item.name}): {item.item.value.valueMin:0} to {item.item.value.valueMax:0}");
