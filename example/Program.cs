@@ -14,3 +14,15 @@ new GameObject("BepInEx_Manager").AddComponent<EltaLia.Plugin>();
 Console.WriteLine("Items registered with REPOLib:");
 foreach (ItemAttributes item in Items.RegisteredItems)
     Console.WriteLine($"  {item.item.itemName} ({item.name}): {item.item.value.valueMin:0} to {item.item.value.valueMax:0}");
+
+// The game starts a level and spawns the three items beside the player; a second of play wakes them.
+GameHost.StartLevel();
+float x = 0.6f;
+foreach (ItemAttributes item in Items.RegisteredItems)
+{
+    GameObject spawned = GameHost.Spawn(item.item.itemName, new Vector3(x, 1f, 0.8f));
+    Console.WriteLine($"Spawned {spawned.name} at {spawned.transform.position}.");
+    x += 0.6f;
+}
+Engine.RunSeconds(1f);
+Console.WriteLine($"Ran {Time.frameCount} frames ({Time.time:0.00} s).");

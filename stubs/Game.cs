@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Photon.Pun;
+using REPOLib.Modules;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -115,6 +116,9 @@ public class ItemEquippable : MonoBehaviour
 {
     private bool equipped;
     public bool IsEquipped() => equipped;
+    // The host's inventory puts the item away and takes it out again.
+    public void Equip() => equipped = true;
+    public void Unequip() => equipped = false;
 }
 
 public class ItemToggle : MonoBehaviour
@@ -188,6 +192,13 @@ public class PlayerHealth : MonoBehaviour
     public int health = 100;
     public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1, bool hurtByHost = false) =>
         health = Mathf.Max(0, health - damage);
+}
+
+// The training dummy's receiver: keeps every hit's payload.
+public class TrainingDummy : MonoBehaviour
+{
+    public readonly List<float[]> hits = new List<float[]>();
+    public void TargetDummyHit(float[] payload) => hits.Add(payload);
 }
 
 public class PlayerVisionTarget : MonoBehaviour { public Transform VisionTransform; }
@@ -297,6 +308,89 @@ public static class GameHost
         Listen(hurt.onImpactPlayer, melee, "PlayerSwingHit");
         Listen(hurt.onImpactAny, root.GetComponent<ItemEquippable>(), "IsEquipped");
         return root;
+    }
+
+    public static PlayerAvatar Player { get; private set; }
+    public static Enemy Enemy { get; private set; }
+    public static TrainingDummy Dummy { get; private set; }
+    public static GameObject Wall { get; private set; }
+
+    // A new level: the local player at the origin looking along +z, with the main camera at its
+    // eyes, an enemy 3 m ahead, a training dummy to its right and a wall 10 m ahead.
+    public static void StartLevel()
+    {
+        Engine.UnloadScene();
+        Player = AddPlayer("Player", Vector3.zero);
+        var controller = new GameObject("Player Controller");
+        PlayerController.instance = controller.AddComponent<PlayerController>();
+        Capsule(controller, Vector3.up * 0.9f, 0.3f, 1.8f);
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+        camera.transform.SetParent(Player.PlayerVisionTarget.VisionTransform, false);
+        camera.AddComponent<Camera>();
+        PhysGrabber grabber = Player.gameObject.AddComponent<PhysGrabber>();
+        grabber.playerAvatar = Player;
+        PhysGrabber.instance = grabber;
+
+        var enemy = new GameObject("Enemy");
+        enemy.transform.position = new Vector3(0f, 0f, 3f);
+        Enemy = enemy.AddComponent<Enemy>();
+        Enemy.Setup(enemy.AddComponent<EnemyHealth>(), enemy.AddComponent<EnemyStateStunned>());
+        Transform body = Child(enemy, "Enemy Rigidbody");
+        Rigidbody rb = body.gameObject.AddComponent<Rigidbody>();
+        rb.mass = 5f;
+        body.gameObject.AddComponent<EnemyRigidbody>().Setup(Enemy, rb);
+        BoxCollider enemyBox = body.gameObject.AddComponent<BoxCollider>();
+        enemyBox.center = Vector3.up * 0.8f;
+        enemyBox.size = new Vector3(0.8f, 1.6f, 0.8f);
+
+        var dummy = new GameObject("Training Dummy");
+        dummy.transform.position = new Vector3(3f, 0f, 3f);
+        Dummy = dummy.AddComponent<TrainingDummy>();
+        BoxCollider hitbox = Child(dummy, "Hitbox").gameObject.AddComponent<BoxCollider>();
+        hitbox.center = Vector3.up * 0.9f;
+        hitbox.size = new Vector3(0.5f, 1.8f, 0.5f);
+
+        Wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Default") };
+        Wall.transform.position = new Vector3(0f, 1.5f, 10f);
+        Wall.AddComponent<BoxCollider>().size = new Vector3(20f, 3f, 0.2f);
+    }
+
+    // Another player: an avatar with health, eyes at 1.5 m and a collider on each part.
+    public static PlayerAvatar AddPlayer(string name, Vector3 position)
+    {
+        var go = new GameObject(name);
+        go.transform.position = position;
+        PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
+        avatar.playerHealth = go.AddComponent<PlayerHealth>();
+        Capsule(go, Vector3.up * 0.9f, 0.3f, 1.8f);
+        Transform eyes = Child(go, "Vision");
+        eyes.localPosition = Vector3.up * 1.5f;
+        avatar.PlayerVisionTarget = eyes.gameObject.AddComponent<PlayerVisionTarget>();
+        avatar.PlayerVisionTarget.VisionTransform = eyes;
+        Transform pusher = Child(go, "Phys Pusher");
+        pusher.gameObject.AddComponent<PlayerPhysPusher>();
+        Capsule(pusher.gameObject, Vector3.up * 0.9f, 0.35f, 1.8f);
+        Transform tumble = Child(go, "Tumble");
+        tumble.gameObject.AddComponent<PlayerTumble>();
+        tumble.gameObject.AddComponent<BoxCollider>().center = Vector3.up * 0.5f;
+        return avatar;
+    }
+
+    // A registered item, taken from REPOLib's list by its name and instantiated in the level.
+    public static GameObject Spawn(string itemName, Vector3 position)
+    {
+        ItemAttributes prefab = Items.RegisteredItems.First(i => i.item.itemName == itemName);
+        GameObject go = UnityEngine.Object.Instantiate(prefab.gameObject);
+        go.transform.position = position;
+        return go;
+    }
+
+    private static void Capsule(GameObject go, Vector3 center, float radius, float height)
+    {
+        CapsuleCollider c = go.AddComponent<CapsuleCollider>();
+        c.center = center;
+        c.radius = radius;
+        c.height = height;
     }
 
     private static void Listen(UnityEventBase e, UnityEngine.Object target, string method) =>

@@ -1,6 +1,7 @@
 // Stand-in for Photon PUN, the networking library: this process is the only one, so an RPC
 // reaches this process's copy of the view when its target includes it, and no other.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Photon.Realtime;
@@ -30,6 +31,8 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         public static Player LocalPlayer { get; set; } = new Player();
+        // Every RPC sent, in order, whoever it reached.
+        public static readonly List<(string method, RpcTarget target, object[] parameters)> Sent = new List<(string, RpcTarget, object[])>();
     }
 
     public class PhotonView : MonoBehaviour
@@ -38,6 +41,7 @@ namespace Photon.Pun
         // sender is the local player when it asks for one.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
+            PhotonNetwork.Sent.Add((methodName, target, parameters));
             bool here = target == RpcTarget.All || (target == RpcTarget.MasterClient && PhotonNetwork.LocalPlayer.IsMasterClient);
             if (!here) return;
             foreach (MonoBehaviour script in GetComponents<MonoBehaviour>())

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
@@ -8,11 +7,8 @@ namespace EltaLia.Tests;
 
 public class BuildTests
 {
-    private static Host PricedHost() => new Host(beforeLoad: h =>
-    {
-        Directory.CreateDirectory(h.ConfigDir);
-        File.WriteAllText(h.ConfigFile, "[Nunchuck]\nPriceMultiplier = 2\n[Scythe]\nPriceMultiplier = 3\nUses = 7\n[Katana]\nPriceVsScythe = 0.5\nBladeDamage = 77\nEnergy = 9\n");
-    });
+    private static Host PricedHost() =>
+        new Host("[Nunchuck]\nPriceMultiplier = 2\n[Scythe]\nPriceMultiplier = 3\nUses = 7\n[Katana]\nPriceVsScythe = 0.5\nBladeDamage = 77\nEnergy = 9\n");
 
     private static void AssertBatTakenApart(GameObject go, GameObject bat)
     {

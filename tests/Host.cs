@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
+using Photon.Pun;
 using REPOLib.Modules;
 using UnityEngine;
 using Xunit;
@@ -19,18 +20,27 @@ internal sealed class Host : IDisposable
     private readonly StringWriter log = new StringWriter();
     public readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "eltalia-tests", Guid.NewGuid().ToString("N"));
 
-    public Host(bool load = true, Action<Host> beforeLoad = null)
+    // config: lines written to EltaLia.cfg before the load; level: starts the game's level after it.
+    public Host(string config = null, bool level = false, bool load = true, Action<Host> beforeLoad = null)
     {
         Engine.UnloadScene();
         Items.Clear();
         new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
         Sound.Played.Clear();
         GameHost.Multiplayer = false;
+        PhotonNetwork.LocalPlayer.IsMasterClient = true;
+        PhotonNetwork.Sent.Clear();
         GameHost.InstallContent();
         Paths.ConfigPath = ConfigDir;
         Console.SetOut(log);
+        if (config != null)
+        {
+            Directory.CreateDirectory(ConfigDir);
+            File.WriteAllText(ConfigFile, config);
+        }
         beforeLoad?.Invoke(this);
         if (load) Load();
+        if (level) GameHost.StartLevel();
     }
 
     public string Log => log.ToString();
