@@ -130,6 +130,15 @@ public class ItemToggle : MonoBehaviour
 
     public void ToggleItem(bool toggle) => toggleState = toggle;
     public void ToggleDisable(bool disable) => disabled = disable;
+
+    // The local player's E switches the item they hold, unless the toggle is disabled.
+    private void Update()
+    {
+        PhysGrabber grabber = PhysGrabber.instance;
+        PhysGrabObject grab = GetComponent<PhysGrabObject>();
+        if (!disabled && grabber != null && grab != null && grab.playerGrabbing.Contains(grabber) && SemiFunc.InputDown(InputKey.Interact))
+            ToggleItem(!toggleState);
+    }
 }
 
 public class HurtCollider : MonoBehaviour
