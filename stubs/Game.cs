@@ -230,6 +230,14 @@ public class PhysGrabber : MonoBehaviour
         grabbedPhysGrabObject = target;
         if (!target.playerGrabbing.Contains(this)) target.playerGrabbing.Add(this);
     }
+
+    // Lets go of what it holds.
+    public void Release()
+    {
+        grabbedPhysGrabObject?.playerGrabbing.Remove(this);
+        grabbedPhysGrabObject = null;
+        grabbed = false;
+    }
 }
 
 public enum InputKey { Grab, Interact }
@@ -348,6 +356,7 @@ public static class GameHost
         Rigidbody rb = body.gameObject.AddComponent<Rigidbody>();
         rb.mass = 5f;
         body.gameObject.AddComponent<EnemyRigidbody>().Setup(Enemy, rb);
+        body.gameObject.layer = LayerMask.NameToLayer("Enemy");
         BoxCollider enemyBox = body.gameObject.AddComponent<BoxCollider>();
         enemyBox.center = Vector3.up * 0.8f;
         enemyBox.size = new Vector3(0.8f, 1.6f, 0.8f);
@@ -356,6 +365,7 @@ public static class GameHost
         dummy.transform.position = new Vector3(3f, 0f, 3f);
         Dummy = dummy.AddComponent<TrainingDummy>();
         BoxCollider hitbox = Child(dummy, "Hitbox").gameObject.AddComponent<BoxCollider>();
+        hitbox.gameObject.layer = LayerMask.NameToLayer("PhysGrabObject");
         hitbox.center = Vector3.up * 0.9f;
         hitbox.size = new Vector3(0.5f, 1.8f, 0.5f);
 
@@ -381,6 +391,7 @@ public static class GameHost
         Capsule(pusher.gameObject, Vector3.up * 0.9f, 0.35f, 1.8f);
         Transform tumble = Child(go, "Tumble");
         tumble.gameObject.AddComponent<PlayerTumble>();
+        tumble.gameObject.layer = go.layer;
         tumble.gameObject.AddComponent<BoxCollider>().center = Vector3.up * 0.5f;
         return avatar;
     }
@@ -396,6 +407,7 @@ public static class GameHost
 
     private static void Capsule(GameObject go, Vector3 center, float radius, float height)
     {
+        go.layer = LayerMask.NameToLayer("Player");
         CapsuleCollider c = go.AddComponent<CapsuleCollider>();
         c.center = center;
         c.radius = radius;
