@@ -184,7 +184,7 @@ public class EnemyHealth : MonoBehaviour
 public class EnemyStateStunned : MonoBehaviour
 {
     public float stunTimer;
-    public void Set(float time) => stunTimer = Mathf.Max(stunTimer, time);
+    public void Set(float time) => stunTimer = time;
     private void Update() => stunTimer = Mathf.Max(0f, stunTimer - Time.deltaTime);
 }
 
