@@ -129,7 +129,6 @@ namespace BepInEx.Configuration
         private readonly string path;
         private readonly Dictionary<(string, string), string> saved = new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-        public string ConfigFilePath => path;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
