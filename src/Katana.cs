@@ -605,10 +605,11 @@ internal class Katana : MonoBehaviour
             authority ? Holder() : null);
     }
 
-    // Whole battery bars left.
+    // Whole battery bars left; a partly used bar does not count, though float error just under a
+    // whole bar does.
     private int BarsLeft => battery == null || battery.batteryBars <= 0
         ? 0
-        : Mathf.RoundToInt(battery.batteryLife / (100f / battery.batteryBars));
+        : Mathf.FloorToInt(battery.batteryLife / (100f / battery.batteryBars) + 0.001f);
 
     // Whether there is enough energy for a wave: at least the cost in bars, and always if the cost is none.
     private bool HasEnergy() =>

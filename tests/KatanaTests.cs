@@ -65,9 +65,10 @@ public class KatanaTests
         Assert.InRange(light.intensity, 1.2f, 2f);
         Assert.NotEqual(first, light.intensity);
 
-        // One bar left of the two a wave needs: the charge is switched off and E is refused.
+        // 1.8 bars left of the two a wave needs: only whole bars count, so the charge is switched
+        // off and E is refused.
         ItemBattery battery = katana.GetComponent<ItemBattery>();
-        battery.batteryLife = 100f / 24f;
+        battery.batteryLife = 1.8f * 100f / 24f;
         Engine.RunFrame();
         ItemToggle toggle = katana.GetComponent<ItemToggle>();
         Assert.False(toggle.toggleState);
@@ -76,7 +77,9 @@ public class KatanaTests
         Assert.Contains("Katana: can't charge, not enough energy.", host.Log);
         PressE();
         Assert.False(toggle.toggleState);
+        // Two bars left after eleven waves' worth: they still count as two.
         battery.batteryLife = 100f;
+        for (int i = 0; i < 11; i++) battery.RemoveFullBar(2);
         Engine.RunFrame();
         PressE();
         Assert.True(toggle.toggleState);
