@@ -19,6 +19,8 @@ namespace EltaLia
     {
         public Transform model;
         public Transform bladeCollider;
+        /// <summary>The bat's swing point, kept at the blade's tip as the blade turns.</summary>
+        public Transform swingPoint;
         /// <summary>Model space: where the grip line meets the model's bottom.</summary>
         public Vector3 modelBottom;
         public Quaternion modelRotation;
@@ -59,6 +61,8 @@ namespace EltaLia
         private Sound swingSound;
         private float nextLog;
         private static readonly Vector3 HeadInModel = new Vector3(0f, 1.95f, 0f);
+        /// <summary>(0, 1.665, 1.02) is the last edge sample at t = 1: the blade's tip.</summary>
+        internal static readonly Vector3 TipInModel = new Vector3(0f, 1.665f, 1.02f);
         // The blade's roll about the shaft, and the roll it is turning to.
         private float roll = 90f;
         private float targetRoll = 90f;
@@ -152,6 +156,7 @@ namespace EltaLia
                     this.modelBottom + rot * this.bladeBoxCentre);
                 this.bladeCollider.rotation = this.transform.rotation * rot * this.bladeBoxTilt;
             }
+            if (this.swingPoint != null) this.swingPoint.localPosition = this.modelBottom + rot * TipInModel;
         }
 
         private void FixedUpdate()
@@ -636,9 +641,8 @@ namespace EltaLia
                 // Blade.
                 (ToItem(BladeBoxCentre), rotation * BladeBoxTilt, BladeBoxSize),
             });
-            // (0, 1.665, 1.02) is the last edge sample at t = 1, so the swing point sits at the
-            // blade's tip.
-            if (swingPoint != null) swingPoint.localPosition = ToItem(new Vector3(0f, 1.665f, 1.02f));
+            // The swing point sits at the blade's tip; the Scythe moves it with the blade's roll.
+            if (swingPoint != null) swingPoint.localPosition = ToItem(Scythe.TipInModel);
 
             GameObject meshGo = MeshLibrary.Attach(model, tr, "Scythe Mesh", templateMaterial);
             meshGo.transform.localPosition = modelBottom;
@@ -648,6 +652,7 @@ namespace EltaLia
             agent.model = meshGo.transform;
             // Index 1 is the blade, following the order of the boxes passed to FitColliders.
             agent.bladeCollider = boxes != null && boxes.Length > 1 ? boxes[1] : null;
+            agent.swingPoint = swingPoint;
             agent.modelBottom = modelBottom;
             agent.modelRotation = rotation;
             agent.bladeBoxCentre = BladeBoxCentre;

@@ -37,6 +37,9 @@ public class ScytheTests
         Quaternion Side(float roll) => Quaternion.AngleAxis(roll, scythe.shaftAxis) * scythe.modelRotation;
         Assert.Equal(0f, Quaternion.Angle(Side(-90f), scythe.model.localRotation), 2);
         Assert.DoesNotContain("blade flipped", host.Log);
+        Transform swingPoint = scythe.transform.Find("Swing Point");
+        Vector3 Tip(float roll) => scythe.transform.TransformPoint(scythe.modelBottom + Side(roll) * new Vector3(0f, 1.665f, 1.02f));
+        Host.Near(Tip(-90f), swingPoint.position);
 
         GameHost.Press(InputKey.Interact);
         Engine.RunFrame();
@@ -47,6 +50,7 @@ public class ScytheTests
         Assert.Equal(0f, Quaternion.Angle(scythe.transform.rotation * Side(90f) * ScytheBuilder.BladeBoxTilt, scythe.bladeCollider.rotation), 2);
         Host.Near(scythe.transform.TransformPoint(scythe.modelBottom + Side(90f) * ScytheBuilder.BladeBoxCentre), scythe.bladeCollider.position);
         Assert.Contains("Scythe: blade flipped to the + side.", host.Log);
+        Host.Near(Tip(90f), swingPoint.position);
 
         Rigidbody body = scythe.GetComponent<Rigidbody>();
         Host.Near(scythe.gripPoint + scythe.shaftAxis * 0.5f, body.centerOfMass);
