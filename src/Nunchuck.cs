@@ -21,7 +21,7 @@ internal class Nunchuck : MonoBehaviour
     private static readonly FieldInfo DisabledField = AccessTools.Field(typeof(PlayerAvatar), "isDisabled");
     private static readonly FieldInfo DeadField = AccessTools.Field(typeof(PlayerAvatar), "deadSet");
 
-    private float ChainLength => 0.39999998f;
+    private float ChainLength => LinkCount * LinkPitch;
 
     internal static Material Template;
 
@@ -93,8 +93,8 @@ internal class Nunchuck : MonoBehaviour
         chainRoot = new GameObject("Nunchuck Chain").transform;
         SceneManager.MoveGameObjectToScene(chainRoot.gameObject, gameObject.scene);
 
-        MeshLibrary.Model link = MeshLibrary.Get("nunchuck.mesh", "NC_Link");
-        MeshLibrary.Model handle = MeshLibrary.Get("nunchuck.mesh", "NC_Handle");
+        MeshLibrary.Model link = MeshLibrary.Get(NunchuckBuilder.ModelFile, "NC_Link");
+        MeshLibrary.Model handle = MeshLibrary.Get(NunchuckBuilder.ModelFile, "NC_Handle");
 
         // The free end: its own rigidbody and collider, held on by a joint.
         GameObject free = new GameObject("Free Handle");
@@ -116,7 +116,7 @@ internal class Nunchuck : MonoBehaviour
         freeCollider = free.AddComponent<CapsuleCollider>();
         freeCollider.direction = 1;
         freeCollider.radius = HandleRadius;
-        freeCollider.height = 0.5f;
+        freeCollider.height = NunchuckBuilder.HandleLength;
         freeCollider.center = new Vector3(0f, 0.25f, 0f);
 
         if (handle != null)
@@ -131,9 +131,9 @@ internal class Nunchuck : MonoBehaviour
         ConfigurableJoint joint = free.AddComponent<ConfigurableJoint>();
         joint.connectedBody = heldBody;
         joint.autoConfigureConnectedAnchor = false;
-        // The chain end of the free handle, in its own coordinates. DrawChain, ResetChain and the
-        // limit check all use this same offset and must change with it.
-        joint.anchor = new Vector3(0f, 0.5232f, 0f);
+        // The chain end of the free handle, in its own coordinates: RingTop up from its bottom, as
+        // on the held handle. DrawChain and ResetChain use the same offset.
+        joint.anchor = new Vector3(0f, NunchuckBuilder.RingTop, 0f);
         joint.connectedAnchor = chainAnchor;
         // Limited linear motion with free rotation behaves like a rope: the anchors can come
         // closer but never get more than ChainLength apart.
@@ -174,9 +174,9 @@ internal class Nunchuck : MonoBehaviour
         Vector3 axis = transform.TransformDirection(handleAxis).normalized;
         Vector3 anchor = transform.TransformPoint(chainAnchor);
         Quaternion rot = Quaternion.FromToRotation(Vector3.up, -axis);
-        // 0.5232 is the same distance along the free handle as joint.anchor, so the free end
+        // RingTop is the same distance along the free handle as joint.anchor, so the free end
         // starts with the chain stretched straight out along the axis.
-        Place(freeHandle, anchor + axis * (ChainLength + 0.5232f), rot);
+        Place(freeHandle, anchor + axis * (ChainLength + NunchuckBuilder.RingTop), rot);
         DrawChain();
     }
 
@@ -194,7 +194,7 @@ internal class Nunchuck : MonoBehaviour
     {
         if (freeHandle == null) return;
         Vector3 anchor = transform.TransformPoint(chainAnchor);
-        Vector3 end = freeHandle.transform.TransformPoint(new Vector3(0f, 0.5232f, 0f));
+        Vector3 end = freeHandle.transform.TransformPoint(new Vector3(0f, NunchuckBuilder.RingTop, 0f));
         Vector3 span = end - anchor;
         float d = span.magnitude;
         // Sag from the chain length left over once the ends are d apart: with ChainLength 0.4 and
@@ -281,7 +281,7 @@ internal class Nunchuck : MonoBehaviour
         Vector3 anchor = transform.TransformPoint(chainAnchor);
         // ChainLength plus the handle length plus a 0.6 slack. Past that the joint has failed or
         // the item has teleported, so the free end snaps back.
-        float maxTravel = ChainLength + 0.5f + 0.6f;
+        float maxTravel = ChainLength + NunchuckBuilder.HandleLength + 0.6f;
         if ((freeHandle.position - anchor).sqrMagnitude > maxTravel * maxTravel)
             ResetChain();
 
@@ -555,7 +555,7 @@ internal class Nunchuck : MonoBehaviour
     {
         // Cooldowns are kept per enemy, or else per root object, so a target with many colliders
         // takes one hit per cooldown.
-        UnityEngine.Object hit = enemy != null ? (UnityEngine.Object)enemy : target.transform.root;
+        UnityEngine.Object hit = enemy != null ? enemy : target.transform.root;
         // A hit inside the cooldown is dropped before any damage is worked out.
         if (nextHit.TryGetValue(hit, out float due) && Time.time < due) return false;
 

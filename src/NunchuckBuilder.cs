@@ -96,9 +96,9 @@ internal static class NunchuckBuilder
         if (swingPoint != null) swingPoint.localPosition = bottom + axis * HandleLength;
 
         // The held handle.
-        GameObject handleM = MeshLibrary.Attach(MeshLibrary.Get(ModelFile, "NC_Handle"), t, "Nunchuck Held Handle", bodyTemplate);
-        handleM.transform.localPosition = bottom;
-        handleM.transform.localRotation = rot;
+        GameObject handleMesh = MeshLibrary.Attach(MeshLibrary.Get(ModelFile, "NC_Handle"), t, "Nunchuck Held Handle", bodyTemplate);
+        handleMesh.transform.localPosition = bottom;
+        handleMesh.transform.localRotation = rot;
 
         // The Nunchuck component gets the handle's geometry and the chain's anchor.
         Nunchuck nc = go.AddComponent<Nunchuck>();
