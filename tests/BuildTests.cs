@@ -75,7 +75,7 @@ public class BuildTests
         Host.Near(new Vector3(0.014f, 0.13f, 1.05f), boxes[1].size);
         Scythe scythe = go.GetComponent<Scythe>();
         Assert.Same(boxes[1].transform, scythe.bladeCollider);
-        Assert.Same(go.GetComponent<ItemMelee>(), scythe.sliceTemplate);
+        Assert.Same(go.GetComponent<ItemMelee>(), scythe.soundTemplate);
         Assert.Same(go.transform.Find("Scythe Mesh"), scythe.model);
         Host.Near(new Vector3(0f, -0.315f, 0f), scythe.gripPoint);
         Host.Near(new Vector3(0f, -0.365f, 0f), scythe.modelBottom);

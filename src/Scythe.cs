@@ -38,7 +38,7 @@ namespace EltaLia
         /// The melee component whose swing sound the scythe's own sounds
         /// are cloned from.
         /// </summary>
-        public ItemMelee sliceTemplate;
+        public ItemMelee soundTemplate;
 
         private const string SliceFile = "scythe_slice.pcm";
         private const string SwingFile = "scythe_swing.pcm";
@@ -216,7 +216,7 @@ namespace EltaLia
 
                 // One key per enemy, so all its colliders share one cooldown. A dummy is keyed by
                 // its root transform.
-                Object key = enemy != null ? (Object)enemy : col.transform.root;
+                Object key = enemy != null ? enemy : col.transform.root;
                 this.Cut(key, enemy, erb, col, null, point, pullAway, pull);
             }
 
@@ -337,10 +337,9 @@ namespace EltaLia
         private void Cut(Object key, Enemy enemy, EnemyRigidbody erb, Collider target, PlayerAvatar player,
             Vector3 point, Vector3 edge, float pull)
         {
-            float next;
             // The cooldown is checked before the speed. Too-slow pulls return before it is set, so
             // they never start a cooldown.
-            if (this.nextCut.TryGetValue(key, out next) && Time.time < next) return;
+            if (this.nextCut.TryGetValue(key, out float next) && Time.time < next) return;
             string targetName = enemy != null ? enemy.name : player != null ? player.name
                 : target != null ? target.name : "?";
             if (pull < Settings.ScytheSpeedLow.Value)
@@ -469,7 +468,7 @@ namespace EltaLia
         // Called by ScytheScrollPatch: scrolling up is blocked, scrolling
         // down swings as usual and plays the scythe's swing sound.
         // -------------------------------------------------------------
-        internal bool AllowScrollJerk(int direction)
+        internal bool AllowScrollSwing(int direction)
         {
             // Returning false makes the Harmony prefix skip the bat's own scroll swing.
             if (direction > 0) return false;
@@ -505,7 +504,7 @@ namespace EltaLia
         private Sound MakeSound(string file, float volume)
         {
             AudioClip clip = SoundLibrary.Get(file);
-            ItemMelee template = this.sliceTemplate != null ? this.sliceTemplate : this.melee;
+            ItemMelee template = this.soundTemplate != null ? this.soundTemplate : this.melee;
             // With no clip or template the sound stays null, and Play then does nothing.
             if (clip == null || template == null || template.soundSwing == null) return null;
             Sound s = new Sound();
@@ -530,7 +529,7 @@ namespace EltaLia
         {
             Scythe scythe = __instance != null ? __instance.GetComponent<Scythe>() : null;
             // Items without a Scythe keep the original scroll behaviour.
-            return scythe == null || scythe.AllowScrollJerk(_direction);
+            return scythe == null || scythe.AllowScrollSwing(_direction);
         }
     }
 
@@ -563,7 +562,7 @@ namespace EltaLia
             GameObject template = Resources.Load<GameObject>(BatPath);
             if (template == null)
             {
-                Plugin.Log.LogError("'Items/" + "Item Melee Baseball Bat' not found.");
+                Plugin.Log.LogError("'Items/Item Melee Baseball Bat' not found.");
                 return null;
             }
             MeshLibrary.Model model = MeshLibrary.Get(ModelFile, "SC_Scythe");
@@ -637,7 +636,7 @@ namespace EltaLia
             Transform[] boxes = FitColliders(tr, new (Vector3, Quaternion, Vector3)[]
             {
                 // Grip stick: the length of the shaft.
-                (ToItem(new Vector3(0f, 1f, 0f)), rotation, new Vector3(ShaftGrabWidth, SnathLength, ShaftGrabWidth)),
+                (ToItem(Vector3.up), rotation, new Vector3(ShaftGrabWidth, SnathLength, ShaftGrabWidth)),
                 // Blade.
                 (ToItem(BladeBoxCentre), rotation * BladeBoxTilt, BladeBoxSize),
             });
@@ -648,20 +647,20 @@ namespace EltaLia
             meshGo.transform.localPosition = modelBottom;
             meshGo.transform.localRotation = rotation;
 
-            Scythe agent = go.AddComponent<Scythe>();
-            agent.model = meshGo.transform;
+            Scythe scythe = go.AddComponent<Scythe>();
+            scythe.model = meshGo.transform;
             // Index 1 is the blade, following the order of the boxes passed to FitColliders.
-            agent.bladeCollider = boxes != null && boxes.Length > 1 ? boxes[1] : null;
-            agent.swingPoint = swingPoint;
-            agent.modelBottom = modelBottom;
-            agent.modelRotation = rotation;
-            agent.bladeBoxCentre = BladeBoxCentre;
-            agent.bladeBoxTilt = BladeBoxTilt;
-            agent.zoneCentre = ZoneCentre;
-            agent.zoneHalf = ZoneHalf;
-            agent.gripPoint = gripPoint;
-            agent.shaftAxis = shaftAxis;
-            agent.sliceTemplate = go.GetComponent<ItemMelee>();
+            scythe.bladeCollider = boxes != null && boxes.Length > 1 ? boxes[1] : null;
+            scythe.swingPoint = swingPoint;
+            scythe.modelBottom = modelBottom;
+            scythe.modelRotation = rotation;
+            scythe.bladeBoxCentre = BladeBoxCentre;
+            scythe.bladeBoxTilt = BladeBoxTilt;
+            scythe.zoneCentre = ZoneCentre;
+            scythe.zoneHalf = ZoneHalf;
+            scythe.gripPoint = gripPoint;
+            scythe.shaftAxis = shaftAxis;
+            scythe.soundTemplate = go.GetComponent<ItemMelee>();
             Plugin.Log.LogInfo($"Scythe from the bat: grip {gripPoint}, shaft axis {shaftAxis}, blade roll {Settings.ScytheBladeRoll.Value:0}°.");
             return go;
         }
