@@ -142,7 +142,7 @@ internal class Katana : MonoBehaviour
     private static Transform? Eyes(PlayerAvatar? player) =>
         player != null && (player.PlayerVisionTarget != null) && (player.PlayerVisionTarget.VisionTransform != null)
             ? player.PlayerVisionTarget.VisionTransform
-            : (Transform?)null;
+            : null;
 
     private static Vector3 EyePosition(PlayerAvatar player, Transform? eyes) =>
         eyes != null ? eyes.position : player.transform.position + Vector3.up * 1.5f;
@@ -323,7 +323,7 @@ internal class Katana : MonoBehaviour
         // While a chain is open, charging is never refused: the chain's later rifts ride on the
         // charge already spent.
         var reason = chainCount > 0
-            ? (string?)null
+            ? null
             : Time.time < nextWave
                 ? "cooling down"
                 : !HasEnergy()
@@ -383,11 +383,11 @@ internal class Katana : MonoBehaviour
             return;
         lastSent = point;
 
-        var target = chainCount > 0;
+        var centred = chainCount > 0;
         if (SemiFunc.IsMultiplayer() && photonView != null)
-            photonView.RPC(nameof(HMWPKatanaRiftRPC), RpcTarget.All, strokeId, point, target, chainCentre);
+            photonView.RPC(nameof(HMWPKatanaRiftRPC), RpcTarget.All, strokeId, point, centred, chainCentre);
         else
-            RiftPoint(strokeId, point, target, chainCentre);
+            RiftPoint(strokeId, point, centred, chainCentre);
     }
 
     private void EndStroke(bool release, string? why)
@@ -437,11 +437,11 @@ internal class Katana : MonoBehaviour
         facing.Normalize();
 
         // Pitched by the gaze's angle, up to 35 degrees either way.
-        Vector3 lookingState = Vector3.ProjectOnPlane(gaze, Vector3.up);
+        Vector3 flatGaze = Vector3.ProjectOnPlane(gaze, Vector3.up);
         // The tilt is the gaze's angle above or below the horizon, signed by whether it looks up;
         // looking straight up or down gives no tilt.
-        float faceAngle = lookingState.sqrMagnitude > 1e-4f
-            ? Mathf.Clamp(Vector3.Angle(lookingState, gaze) * Mathf.Sign(gaze.y), -35f, 35f)
+        float faceAngle = flatGaze.sqrMagnitude > 1e-4f
+            ? Mathf.Clamp(Vector3.Angle(flatGaze, gaze) * Mathf.Sign(gaze.y), -35f, 35f)
             : 0f;
         Vector3 faceAxis = Vector3.Cross(Vector3.up, facing).normalized; // horizontal, so the facing stays in the ground plane
         Vector3 forward = Quaternion.AngleAxis(-faceAngle, faceAxis) * facing;

@@ -16,7 +16,7 @@ internal static class KatanaBuilder
     internal const string PrefabName  = "Item Melee Katana";
     internal const string DisplayName = "Katana";
 
-    /// <summary>The katana model, compiled into the shared mesh DLL.</summary>
+    /// <summary>The katana model, embedded in this assembly.</summary>
     internal const string ModelFile = "katana.mesh";
 
     /// <summary>How far below the sword's grip point the katana's pommel (the model's origin) sits.</summary>
@@ -233,12 +233,12 @@ internal static class KatanaBuilder
             "harder and sends a cutting wave flying forward.";
 
         // Priced off the baseball bat the way the rest of the game prices melees.
-        GameObject trader = Resources.Load<GameObject>(BatPath);
-        ItemAttributes pattern = trader != null ? trader.GetComponent<ItemAttributes>() : null;
+        GameObject bat = Resources.Load<GameObject>(BatPath);
+        ItemAttributes batAttributes = bat != null ? bat.GetComponent<ItemAttributes>() : null;
         // Falls back to the sword's own value when the bat or any link in its item chain is
         // missing; with neither, the price is left as cloned.
-        Value basePrice = pattern != null && pattern.item != null && pattern.item.value != null
-            ? pattern.item.value
+        Value basePrice = batAttributes != null && batAttributes.item != null && batAttributes.item.value != null
+            ? batAttributes.item.value
             : def.value;
         if (basePrice != null)
         {
