@@ -84,9 +84,9 @@ internal class KatanaWave : MonoBehaviour
     /// </summary>
     private static float BackOffset(float width, float thickness)
     {
-        float pull = thickness / 2F * (1F - EdgeRow);
-        float knot = -(Lead(width) + EdgeRow * thickness / 2F);
-        return (pull + knot) / 2F;
+        float front = thickness / 2F * (1F - EdgeRow);
+        float chord = -(Lead(width) + EdgeRow * thickness / 2F);
+        return (front + chord) / 2F;
     }
 
     private static Mesh Crescent(float width, float thickness, float height)
@@ -178,8 +178,8 @@ internal class KatanaWave : MonoBehaviour
         {
             float a = t * ArcHalfAngle;
             // The stroke's half-thickness narrows to 0 at the tips, so they come to points.
-            float out_ = thickness / 2F * Mathf.Pow(Mathf.Max(0F, Mathf.Cos(t * (Mathf.PI / 2F))), 0.9F);
-            float c = radius + v * out_;
+            float halfThickness = thickness / 2F * Mathf.Pow(Mathf.Max(0F, Mathf.Cos(t * (Mathf.PI / 2F))), 0.9F);
+            float c = radius + v * halfThickness;
             // Subtracting radius·cos(ArcHalfAngle) puts the chord between the tips at z = 0 before
             // the shift.
             return new Vector3(Mathf.Sin(a) * c, 0F, Mathf.Cos(a) * c - radius * Mathf.Cos(ArcHalfAngle) + shiftZ);
@@ -527,11 +527,11 @@ internal class KatanaWave : MonoBehaviour
         }
 
         // A quick flicker of ±8% on the glow only.
-        float seizure = 0.92F + 0.08F * Mathf.Sin(age * 47F);
+        float flicker = 0.92F + 0.08F * Mathf.Sin(age * 47F);
 
         // The same block is used for both layers; SetPropertyBlock copies its values, so changing
         // it for the core afterwards leaves the glow as it was.
-        block.SetColor("_Color", new Color(0.8F, 0.05F, 0.06F, 0.4F * fade * seizure));
+        block.SetColor("_Color", new Color(0.8F, 0.05F, 0.06F, 0.4F * fade * flicker));
         if (glow != null)
         {
             glow.SetPropertyBlock(block);
